@@ -11,6 +11,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 using Skunkworks.Protocol;
+using Skunkworks.Editor.LocalBridge;
 
 
 /// <summary>
@@ -113,7 +114,7 @@ public sealed class Main : MonoBehaviour
         control?.Pump(
             reflection.HandleOwned,
             reflection.ReleaseOwner,
-            maximumPerPump: 64,
+            maximum: 64,
             describe: reflection.DescribeRequest);
     }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
+using Skunkworks.Protocol;
 
 internal sealed class ReflectionBroker
 {
@@ -114,7 +115,7 @@ internal sealed class ReflectionBroker
                 fields.Add(objects.TryGetValue(value.AsObject(), out item) && item != null
                     ? item.GetType().FullName : "object");
             }
-            else if (value.Kind == ValueKind.TypeReference)
+            else if (value.Kind == ValueKind.Type)
             {
                 Type item;
                 fields.Add(types.TryGetValue(value.AsType(), out item)
@@ -135,13 +136,13 @@ internal sealed class ReflectionBroker
         {
             switch (request.Kind)
             {
-                case MessageKind.FindObject: return Find(request);
-                case MessageKind.ResolveType: return ResolveType(request);
+                case MessageKind.Find: return Find(request);
+                case MessageKind.Type: return ResolveType(request);
                 case MessageKind.Component: return Component(request);
                 case MessageKind.Get: return Get(request);
                 case MessageKind.Set: return Set(request);
                 case MessageKind.Call: return Call(request);
-                case MessageKind.Construct: return Construct(request);
+                case MessageKind.New: return Construct(request);
                 case MessageKind.Release: return Release(request);
                 case MessageKind.Batch: return Batch(request);
                 default:
@@ -235,7 +236,7 @@ internal sealed class ReflectionBroker
             return Result(request, Encode(GetMember(instance.GetType(), instance, false, name)));
         }
 
-        if (target.Kind == ValueKind.TypeReference)
+        if (target.Kind == ValueKind.Type)
         {
             Type type = RequireType(target.AsType());
             object value;
@@ -294,7 +295,7 @@ internal sealed class ReflectionBroker
             return Result(request);
         }
 
-        if (target.Kind == ValueKind.TypeReference)
+        if (target.Kind == ValueKind.Type)
         {
             Type type = RequireType(target.AsType());
             if (TrySetMember(type, null, true, name, value))
@@ -348,7 +349,7 @@ internal sealed class ReflectionBroker
             object instance = RequireObject(spec.Target.AsObject());
             return Invoke(request, instance.GetType(), instance, false, spec);
         }
-        if (spec.Target.Kind == ValueKind.TypeReference)
+        if (spec.Target.Kind == ValueKind.Type)
         {
             Type type = RequireType(spec.Target.AsType());
             MethodInfo method;
@@ -569,7 +570,7 @@ internal sealed class ReflectionBroker
             objectOwners.Remove(value.AsObject());
             objects.Remove(value.AsObject());
         }
-        else if (value.Kind == ValueKind.TypeReference)
+        else if (value.Kind == ValueKind.Type)
         {
             RequireOwner(typeOwners, value.AsType());
             typeOwners.Remove(value.AsType());
@@ -589,8 +590,8 @@ internal sealed class ReflectionBroker
         {
             Message nested = Wire.Unpack(request.Values[index].AsBytes());
             if (nested.Kind == MessageKind.Batch || nested.Kind == MessageKind.Hello ||
-                nested.Kind == MessageKind.Close || nested.Kind == MessageKind.Result ||
-                nested.Kind == MessageKind.Error)
+                nested.Kind == MessageKind.Result ||
+                nested.Kind == MessageKind.Fault)
             {
                 return Fault(request, "Invalid operation in batch at index " + index + ".");
             }
@@ -599,7 +600,7 @@ internal sealed class ReflectionBroker
             for (int input = 0; input < values.Length; input++)
             {
                 Value value = nested.Values[input];
-                if (value.Kind == ValueKind.BatchOutput)
+                if (value.Kind == ValueKind.Batch)
                 {
                     int output = value.AsBatch();
                     if (output < 0 || output >= results.Count)
@@ -614,7 +615,7 @@ internal sealed class ReflectionBroker
 
             Message operation = new Message(nested.Id, nested.Kind, values);
             Message response = Handle(operation);
-            if (response.Kind == MessageKind.Error)
+            if (response.Kind == MessageKind.Fault)
             {
                 string reason = response.Values.Length > 0 &&
                     response.Values[0].Kind == ValueKind.String
@@ -720,7 +721,7 @@ internal sealed class ReflectionBroker
             return instance;
         }
 
-        if (value.Kind == ValueKind.TypeReference)
+        if (value.Kind == ValueKind.Type)
         {
             Type typeValue = RequireType(value.AsType());
             if (target != typeof(Type) && target != typeof(object))
@@ -730,7 +731,7 @@ internal sealed class ReflectionBroker
             return typeValue;
         }
 
-        if (value.Kind == ValueKind.Blob && target == typeof(byte[]))
+        if (value.Kind == ValueKind.Bytes && target == typeof(byte[]))
             return value.AsBytes();
         if (target == typeof(object))
             return value.Raw;
@@ -814,6 +815,6 @@ internal sealed class ReflectionBroker
 
     private static Message Fault(Message request, string reason)
     {
-        return new Message(request.Id, MessageKind.Error, Value.String(reason));
+        return new Message(request.Id, MessageKind.Fault, Value.String(reason));
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Text;
 
+namespace Skunkworks.Protocol {
+
 /// <summary>
 /// Immutable tagged value; Raw holds the boxed payload matching Kind, or null for Null.
 /// </summary>
@@ -222,4 +224,5 @@ public static class Wire {
         if (bytes.Length != length) { throw new EndOfStreamException(); }
         return Encoding.UTF8.GetString(bytes);
     }
+}
 }

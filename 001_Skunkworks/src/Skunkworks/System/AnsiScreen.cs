@@ -66,4 +66,13 @@ namespace Skunkworks.System
             return new TerminalCell { Text = " ", Style = style };
         }
     }
+
+    /// <summary>A run of cells on one row that share a visible background colour.</summary>
+    internal struct BackgroundRun
+    {
+        public int Row;
+        public int Column;
+        public int Length;
+        public int Color;
+    }
 }

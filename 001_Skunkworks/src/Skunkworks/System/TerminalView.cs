@@ -373,7 +373,7 @@ f12 = f12";
         public Binding Resolve(InputSample sample)
         {
             // Unhandled gestures return null.
-            if (sample.Kind != InputKind.Key || IsAltGr(sample.Modifiers)) return null;
+            if (sample.Kind != InputKind.KeyDown || IsAltGr(sample.Modifiers)) return null;
             var mods = sample.Modifiers;
             if ((mods & InputModifiers.Meta) != 0) return null;
             var prefix = ((mods & InputModifiers.Control) != 0 ? "ctrl+" : "") + ((mods & InputModifiers.Alt) != 0 ? "alt+" : "");

@@ -32,8 +32,8 @@ namespace Skunkworks.Editor.LocalBridge
         readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
         readonly object gate = new object();
         readonly CancellationTokenSource shutdown = new CancellationTokenSource();
-        readonly System.Collections.Generic.HashSet<NamedPipeServerStream> clients =
-            new System.Collections.Generic.HashSet<NamedPipeServerStream>();
+        readonly global::System.Collections.Generic.HashSet<NamedPipeServerStream> clients =
+            new global::System.Collections.Generic.HashSet<NamedPipeServerStream>();
         NamedPipeServerStream waiting;
         Thread listener;
         int stopping;
@@ -115,7 +115,7 @@ namespace Skunkworks.Editor.LocalBridge
         }
 
         static Message Fault(Message request, string error)
-        { return new Message(request.Id, MessageKind.Error, Value.String(error)); }
+        { return new Message(request.Id, MessageKind.Fault, Value.String(error)); }
 
         /// <summary>
         /// Loops until Dispose sets stopping. Errors are logged and retried after 100 ms so that a
@@ -212,7 +212,7 @@ namespace Skunkworks.Editor.LocalBridge
                             || request.Values[0].AsString() != ProtocolName)
                         { Wire.Write(stream, Fault(request, "Unsupported protocol handshake.")); return; }
                         negotiated = true;
-                        Wire.Write(stream, new Message(request.Id, MessageKind.Accepted,
+                        Wire.Write(stream, new Message(request.Id, MessageKind.Ready,
                             Value.String(ProtocolName), Value.String(owner)));
                         continue;
                     }
@@ -259,7 +259,7 @@ namespace Skunkworks.Editor.LocalBridge
                 // End-of-stream and IO errors are the normal way a client disconnects, so they are
                 // not logged.
                 if (Volatile.Read(ref stopping) == 0
-                    && !(e is System.IO.EndOfStreamException) && !(e is System.IO.IOException))
+                    && !(e is global::System.IO.EndOfStreamException) && !(e is global::System.IO.IOException))
                     SystemPaths.Log("ipc", e.Message);
             }
             finally
@@ -305,8 +305,8 @@ namespace Skunkworks.Editor.LocalBridge
             internal readonly Message Request;
             internal readonly string Owner;
             internal int State;
-            internal readonly System.Threading.Tasks.TaskCompletionSource<Message>
-                Done = new System.Threading.Tasks.TaskCompletionSource<Message>();
+            internal readonly global::System.Threading.Tasks.TaskCompletionSource<Message>
+                Done = new global::System.Threading.Tasks.TaskCompletionSource<Message>();
             internal Work(Message request, string owner) { Request = request; Owner = owner; }
         }
     }

@@ -18,7 +18,7 @@ namespace Skunkworks.Editor.LocalBridge
         const int RecentCapacity = 16;
         readonly ControlServer server;
         readonly object gate = new object();
-        readonly System.Collections.Generic.Queue<Entry> recent = new System.Collections.Generic.Queue<Entry>();
+        readonly global::System.Collections.Generic.Queue<Entry> recent = new global::System.Collections.Generic.Queue<Entry>();
         /// <summary>
         /// Abandoned requests were cancelled before running and orphaned ones were already running;
         /// expired counts either kind that hit the wait limit rather than a disconnect.
@@ -58,7 +58,7 @@ namespace Skunkworks.Editor.LocalBridge
         /// </summary>
         public string Recent()
         {
-            var c = System.Globalization.CultureInfo.InvariantCulture;
+            var c = global::System.Globalization.CultureInfo.InvariantCulture;
             var text = new StringBuilder("[");
             lock (gate)
             {
@@ -78,7 +78,7 @@ namespace Skunkworks.Editor.LocalBridge
 
         public string State()
         {
-            var c = System.Globalization.CultureInfo.InvariantCulture;
+            var c = global::System.Globalization.CultureInfo.InvariantCulture;
             string name; double duration, pump;
             lock (gate) { name = longest; duration = longestMs; pump = maxPumpMs; }
             // Counters are read one at a time, so the snapshot is not atomic across fields.
@@ -95,7 +95,7 @@ namespace Skunkworks.Editor.LocalBridge
         internal void RecordExecuted(Message request, Message reply, long ticks, Func<Message, string> describe)
         {
             Interlocked.Increment(ref executed);
-            bool isFault = reply != null && reply.Kind == MessageKind.Error;
+            bool isFault = reply != null && reply.Kind == MessageKind.Fault;
             if (isFault) Interlocked.Increment(ref faulted);
             // Converts Stopwatch ticks to milliseconds; at a frequency of 10000000, 2500000 ticks
             // gives 250 ms.

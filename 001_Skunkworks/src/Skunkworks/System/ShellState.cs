@@ -1,0 +1,13 @@
+namespace Skunkworks.System
+{
+    public enum ShellState
+    {
+        NotStarted,
+        Starting,
+        Restarting,
+        Running,
+        Stopped,
+        Exited,
+        Failed
+    }
+}
