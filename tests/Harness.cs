@@ -78,5 +78,50 @@ sealed class Client : IDisposable
 
     public Message Hello() { return Send(MessageKind.Hello, Value.String(WireSchema.Protocol)); }
 
+    /// <summary>Connects, says Hello and finds the root.</summary>
+    public static Client For(string root, out Value handle)
+    {
+        var client = new Client(SystemPaths.UnityPipe);
+        client.Hello();
+        handle = client.Expect(client.Send(MessageKind.Find, Value.String(root)));
+        return client;
+    }
+
+    /// <summary>Calls a method with no generic arguments and no exact signature.</summary>
+    public Message Call(Value target, string method, params Value[] arguments)
+    {
+        var values = new Value[arguments.Length + 4];
+        values[0] = target; values[1] = Value.String(method); values[2] = Value.Int32(0); values[3] = Value.Int32(-1);
+        arguments.CopyTo(values, 4);
+        return Send(MessageKind.Call, values);
+    }
+
+    /// <summary>The first value of a Result; a Fault throws with its text.</summary>
+    public Value Expect(Message reply)
+    {
+        if (reply.Kind != MessageKind.Result) throw new InvalidOperationException(reply.Kind + ": " + reply.Values[0].AsString());
+        return reply.Values.Length == 0 ? Value.Null() : reply.Values[0];
+    }
+
+    public string Text(Value target, string method, params Value[] arguments)
+    {
+        var value = Expect(Call(target, method, arguments));
+        return value.Kind == ValueKind.String ? value.AsString() : Convert.ToString(value.Raw);
+    }
+
+    public Value Get(Value target, string member) { return Expect(Send(MessageKind.Get, target, Value.String(member))); }
+
+    /// <summary>Reads until the condition holds, or fails after the time-out.</summary>
+    public static string Poll(Func<string> read, Func<string, bool> until, int milliseconds = 10000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        for (var value = read(); ; value = read())
+        {
+            if (until(value)) return value;
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Last read: " + value);
+            Thread.Sleep(20);
+        }
+    }
+
     public void Dispose() { pipe.Dispose(); }
 }
