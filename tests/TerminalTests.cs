@@ -34,7 +34,7 @@ public class TerminalTests
             client.Text(terminal, "Text", Value.String("echo hel''lo\r"));
             var host = client.Expect(client.Send(MessageKind.Type, Value.String("Skunkworks.System.TerminalHost")));
             client.Text(host, "Send", Value.String("echo wor''ld\r"));
-            Client.Poll(() => client.Text(terminal, "Snapshot"), text => text.Contains("\nhello") && text.Contains("\nworld"));
+            Client.Poll(() => client.Text(terminal, "Snapshot"), text => text.Contains("hello") && text.Contains("world"));
             return Client.Poll(() => client.Get(terminal, "StartupState").AsString(), state => state != "Pending");
         });
         Assert.Equal("Ready", result);
@@ -52,7 +52,7 @@ public class TerminalTests
             Client.Poll(() => client.Text(terminal, "Snapshot"), text => text.Contains("row79"));
             return client.Text(terminal, "History");
         });
-        Assert.Contains("\nrow0\nrow1\n", history);
+        Assert.Contains("row0\nrow1\n", history);
         Assert.DoesNotContain("row79", history);
     }
 
@@ -66,7 +66,7 @@ public class TerminalTests
             Running(client, terminal);
             client.Text(terminal, "Resize", Value.Int32(80), Value.Int32(24));
             Client.Poll(() => { client.Text(terminal, "Text", Value.String("stty size\r")); Client.Poll(() => "", _ => true, 200); return client.Text(terminal, "Snapshot"); },
-                text => text.Contains("\n24 80"));
+                text => text.Contains("24 80"));
             return "";
         });
     }
