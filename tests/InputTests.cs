@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Threading.Tasks;
+using System.Threading;
 using Skunkworks.Protocol;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -144,7 +144,10 @@ public class InputTests
         var second = program.Drain(1);
         Assert.Equal(3, first.Length);
         Assert.Contains("\"sequence\":" + (JsonDocument.Parse(first[2]).RootElement.GetProperty("sequence").GetInt64() + 1) + ",", second);
-        var error = Assert.Throws<AggregateException>(() => Task.Run(() => program.Read(0, 1)).Wait());
-        Assert.Equal("InputProgram is owned by Unity's main thread.", error.InnerException.Message);
+        Exception error = null;
+        var other = new Thread(() => { try { program.Read(0, 1); } catch (Exception exception) { error = exception; } });
+        other.Start();
+        other.Join();
+        Assert.Equal("InputProgram is owned by Unity's main thread.", error?.Message);
     }
 }
