@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Skunkworks.Protocol;
 using UnityEngine;
 using Xunit;
@@ -76,7 +77,7 @@ public class BoundaryTests
     }
 
     [Fact]
-    public void CheckpointsPublishReplaceAndReadBack()
+    public async Task CheckpointsPublishReplaceAndReadBack()
     {
         var root = Directory.CreateTempSubdirectory("skunk-checkpoint").FullName;
         using var boundary = new RuntimeBoundary();
@@ -90,18 +91,18 @@ public class BoundaryTests
         Assert.Equal(second.Id, File.ReadAllText(Path.Combine(root, "current")));
         Assert.True(Directory.Exists(first.PublishedPath));
 
-        var image = boundary.ReadCheckpoint(root).Result;
+        var image = await boundary.ReadCheckpoint(root);
         Assert.Equal(("r2", 2L), (image.Revision, image.Tick));
         Assert.Equal(new byte[] { 9 }, image.GetBytes("world", 2));
         Assert.Throws<InvalidDataException>(() => image.GetBytes("world", 1));
 
         var part = Path.Combine(second.PublishedPath, "world.bin");
         File.WriteAllBytes(part, new byte[] { 8 });
-        Assert.Contains("hash differs", Assert.Throws<AggregateException>(() => boundary.ReadCheckpoint(root).Wait()).InnerException.Message);
+        Assert.Contains("hash differs", (await Assert.ThrowsAsync<InvalidDataException>(() => boundary.ReadCheckpoint(root))).Message);
         var manifest = Path.Combine(second.PublishedPath, "checkpoint.xml");
         File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("format=\"1\"", "format=\"2\""));
-        Assert.Equal("Unsupported checkpoint format.", Assert.Throws<AggregateException>(() => boundary.ReadCheckpoint(root).Wait()).InnerException.Message);
+        Assert.Equal("Unsupported checkpoint format.", (await Assert.ThrowsAsync<InvalidDataException>(() => boundary.ReadCheckpoint(root))).Message);
         File.WriteAllText(Path.Combine(root, "current"), "../" + first.Id);
-        Assert.Equal("Invalid checkpoint pointer.", Assert.Throws<AggregateException>(() => boundary.ReadCheckpoint(root).Wait()).InnerException.Message);
+        Assert.Equal("Invalid checkpoint pointer.", (await Assert.ThrowsAsync<InvalidDataException>(() => boundary.ReadCheckpoint(root))).Message);
     }
 }
