@@ -490,6 +490,7 @@ namespace Skunkworks.System
                     transport.Send(transport.Latest.BracketedPaste ? "\x1b[200~" + pasted + "\x1b[201~" : pasted.Replace('\n', '\r'));
                     break;
                 case "quit": Application.Quit(); return;
+                case "toggle": Toggle(); return;
                 case "restart": TerminalHost.Restart(); return;
                 case "reload": ReloadBindings(); return;
                 default:
