@@ -15,9 +15,14 @@ sealed class Booted : IDisposable
     public readonly string User = Path.Combine(Path.GetTempPath(), "skunk-tests", Guid.NewGuid().ToString("N"));
     public readonly GameObject Host;
 
-    public Booted(string terminalConfig = null)
+    public Booted(string terminalConfig = null, string keys = null)
     {
         Environment.SetEnvironmentVariable("SKUNK_USER", User);
+        if (keys != null)
+        {
+            Directory.CreateDirectory(Path.Combine(User, "Terminal"));
+            File.WriteAllText(Path.Combine(User, "Terminal", "keys.config"), keys);
+        }
         Environment.SetEnvironmentVariable("SKUNK_TERMINAL_CONFIG", terminalConfig);
         Host = new GameObject("Skunkworks", typeof(Main));
         Player.Frame();
