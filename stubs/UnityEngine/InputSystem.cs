@@ -10,7 +10,7 @@ using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
+    public enum InputDeviceChange { Added, Removed, Disconnected, Disabled, SoftReset, HardReset }
 
     public class InputControl
     {
@@ -43,7 +43,6 @@ namespace UnityEngine.InputSystem
 
         public int deviceId { get; }
         public string layout { get; }
-        public IReadOnlyList<InputControl> allControls => controls;
 
         internal T Control<T>(T control) where T : InputControl
         {

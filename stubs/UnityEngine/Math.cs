@@ -35,7 +35,6 @@ namespace UnityEngine
         public bool Equals(Vector2 other) { return this == other; }
         public override bool Equals(object other) { return other is Vector2 vector && this == vector; }
         public override int GetHashCode() { return HashCode.Combine(x, y); }
-        public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y); }
     }
 
     public struct Vector3

@@ -34,8 +34,6 @@ namespace UnityEngine
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
 
         public override int GetHashCode() { return base.GetHashCode(); }
-
-        public override string ToString() { return name; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -127,8 +125,6 @@ namespace UnityEngine
             foreach (Type type in components)
                 if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
-
-        public GameObject() : this("New Game Object") { }
 
         internal IEnumerable<Component> Components => components.ToArray();
 

@@ -25,8 +25,7 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; set; }
+        public Material(Shader shader) { }
     }
 
     public sealed class Font : Object
@@ -34,10 +33,10 @@ namespace UnityEngine
         internal Font() { }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [System.Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1 }
 
     public sealed class Canvas : Behaviour
     {
@@ -72,7 +71,6 @@ namespace UnityEngine.UI
         readonly List<int> indices = new List<int>();
 
         public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { vertices.Clear(); indices.Clear(); }
         public void AddVert(UIVertex vertex) { vertices.Add(vertex); }
         public void AddTriangle(int first, int second, int third) { indices.Add(first); indices.Add(second); indices.Add(third); }

@@ -26,8 +26,6 @@ namespace UnityEngine.TextCore
     {
         public int x { get; set; }
         public int y { get; set; }
-        public int width { get; set; }
-        public int height { get; set; }
     }
 
     public sealed class Glyph
@@ -40,16 +38,15 @@ namespace UnityEngine.TextCore
 
 namespace UnityEngine.TextCore.LowLevel
 {
-    public enum GlyphRenderMode { SMOOTH_HINTED, SMOOTH, RASTER_HINTED, RASTER, SDF, SDF8, SDF16, SDF32, SDFAA_HINTED, SDFAA }
+    public enum GlyphRenderMode { SDFAA }
 }
 
 namespace UnityEngine.TextCore.Text
 {
-    public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
+    public enum AtlasPopulationMode { Dynamic }
 
     public sealed class Character
     {
-        public uint unicode { get; set; }
         public Glyph glyph { get; set; }
     }
 
@@ -113,12 +110,8 @@ namespace UnityEngine.TextCore.Text
                     pages.Add(new Texture2D(atlasWidth, atlasHeight));
                 }
                 int slot = used % perPage;
-                var rect = new GlyphRect
-                {
-                    x = slot % across * cellWidth + padding, y = slot / across * cellHeight + padding,
-                    width = (int)metrics.width, height = (int)metrics.height
-                };
-                characterLookupTable.Add(unicode, new Character { unicode = unicode, glyph = new Glyph { metrics = metrics, glyphRect = rect, atlasIndex = used / perPage } });
+                var rect = new GlyphRect { x = slot % across * cellWidth + padding, y = slot / across * cellHeight + padding };
+                characterLookupTable.Add(unicode, new Character { glyph = new Glyph { metrics = metrics, glyphRect = rect, atlasIndex = used / perPage } });
                 used++;
             }
             missingUnicodes = missing.ToArray();

@@ -8,18 +8,14 @@ namespace Skunkworks.System
     /// </summary>
     public sealed class WindowControl : IDisposable
     {
-        readonly bool ownsWindow;
-
         /// <summary>ownsWindow is false in the editor, whose window belongs to the editor.</summary>
         public WindowControl(bool ownsWindow)
         {
-            this.ownsWindow = ownsWindow;
         }
 
-        /// <summary>Services the window on Unity's thread; there is nothing to service unless this process owns it.</summary>
+        /// <summary>Services the window on Unity's thread; the player's window needs nothing more from here.</summary>
         public void Pump()
         {
-            if (!ownsWindow) return;
         }
 
         public void Dispose()
