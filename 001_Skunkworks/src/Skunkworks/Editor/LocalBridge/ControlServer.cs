@@ -97,7 +97,7 @@ namespace Skunkworks.Editor.LocalBridge
                 }
                 catch (Exception e)
                 {
-                    // A handler exception becomes an Error reply, so the client still receives an
+                    // A handler exception becomes a Fault reply, so the client still receives an
                     // answer with the same Id.
                     if (work.Request != null)
                         work.Done.TrySetResult(Fault(work.Request, e.Message));
