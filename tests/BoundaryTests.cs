@@ -13,7 +13,8 @@ public class BoundaryTests
     {
         public int Level;
         public byte[] State = { 1, 2, 3 };
-        public byte[] Capture() { return State; }
+        public Action Capturing;
+        public byte[] Capture() { Capturing?.Invoke(); return State; }
         public int Raise() { return ++Level; }
         public void Fail() { throw new InvalidOperationException("world refused"); }
     }
@@ -90,6 +91,13 @@ public class BoundaryTests
         var second = Publish(boundary, "r2", root);
         Assert.Equal(second.Id, File.ReadAllText(Path.Combine(root, "current")));
         Assert.True(Directory.Exists(first.PublishedPath));
+        BoundaryReceipt cancelled = null;
+        world.Capturing = () => boundary.Cancel(cancelled.Id);
+        cancelled = boundary.Checkpoint("r3", root);
+        boundary.Pump();
+        Assert.True(SpinWait.SpinUntil(() => cancelled.State != "writing", 5000));
+        Assert.Equal("cancelled", cancelled.State);
+        world.Capturing = null;
 
         var image = await boundary.ReadCheckpoint(root);
         Assert.Equal(("r2", 2L), (image.Revision, image.Tick));

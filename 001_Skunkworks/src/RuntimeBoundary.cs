@@ -294,7 +294,7 @@ public sealed class BoundaryReceipt
 
     internal void Begin(long at) { lock (gate) tick = at; }
     internal void Applied(long at, object value) { lock (gate) { tick = at; result = value; state = "applied"; } }
-    internal void Writing(long at) { lock (gate) { tick = at; state = "writing"; } }
+    internal void Writing(long at) { lock (gate) { if (IsCompleted) return; tick = at; state = "writing"; } }
     internal void Published(string path) { lock (gate) { publishedPath = path; state = "published"; } }
     /// <summary>
     /// The first final state wins; later calls such as a late cancel leave the recorded result
