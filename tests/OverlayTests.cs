@@ -15,17 +15,20 @@ public class OverlayTests
         return (List<TerminalGridGraphic>)typeof(TerminalView).GetField("strips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
 
-    /// <summary>Each quad of a strip: left, bottom, right, top, colour, and whether it is a glyph.</summary>
-    static List<(float l, float b, float r, float t, Color32 color, bool glyph)> Quads(TerminalGridGraphic strip)
+    /// <summary>
+    /// Each quad of a strip: left, bottom, right, top, colour, whether it is a glyph, and the
+    /// height of its texture rectangle.
+    /// </summary>
+    static List<(float l, float b, float r, float t, Color32 color, bool glyph, float uvHeight)> Quads(TerminalGridGraphic strip)
     {
         var mesh = strip.canvasRenderer.mesh;
-        var quads = new List<(float, float, float, float, Color32, bool)>();
+        var quads = new List<(float, float, float, float, Color32, bool, float)>();
         for (var index = 0; index < mesh.currentVertCount; index += 4)
         {
             UIVertex first = default, third = default;
             mesh.PopulateUIVertex(ref first, index);
             mesh.PopulateUIVertex(ref third, index + 2);
-            quads.Add((first.position.x, first.position.y, third.position.x, third.position.y, first.color, first.uv1.x == 1));
+            quads.Add((first.position.x, first.position.y, third.position.x, third.position.y, first.color, first.uv1.x == 1, third.uv0.y - first.uv0.y));
         }
         return quads;
     }
@@ -53,6 +56,8 @@ public class OverlayTests
         Assert.Equal((0f, -720f, 1280f, 0f, "0,0,0"), (quads[0].l, quads[0].b, quads[0].r, quads[0].t, Rgb(quads[0].color)));
         Assert.Equal((0f, -4f, 1280f, 0f, "0,255,96"), (quads[1].l, quads[1].b, quads[1].r, quads[1].t, Rgb(quads[1].color)));
         Assert.Equal(3, quads.Count(quad => !quad.glyph && Rgb(quad.color) == "128,0,0"));
+        var glyph = quads.First(quad => quad.glyph);
+        Assert.Equal((glyph.t - glyph.b) / first.mainTexture.height, glyph.uvHeight, 5);
 
         var snapshot = first.Snapshot;
         var cursor = quads.Single(quad => !quad.glyph && Rgb(quad.color) == "131,209,151");

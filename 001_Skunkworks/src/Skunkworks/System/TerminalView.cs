@@ -131,7 +131,7 @@ namespace Skunkworks.System
                 if (right <= left || top <= bottom) continue;
                 var texture = FontCache.Pages[Atlas];
                 var uv0 = new Vector2((rectangle.x + left - quadLeft) / texture.width, (rectangle.y + bottom - quadBottom) / texture.height);
-                var uv1 = new Vector2((rectangle.x + right - quadLeft) / texture.width, (rectangle.y + top - quadTop) / texture.height);
+                var uv1 = new Vector2((rectangle.x + right - quadLeft) / texture.width, (rectangle.y + top - quadBottom) / texture.height);
                 Quad(mesh, left, bottom, right, top, color, true, uv0, uv1, italic ? 1 : 0);
                 if (bold)
                     // A deliberate small offset gives terminal weight attributes
