@@ -202,7 +202,7 @@ namespace Skunkworks.System
             wrap = false;
             if (y == bottom) Scroll(1, true); else y = Math.Min(Rows - 1, y + 1);
         }
-        void Scroll(int count, bool up)
+        void Scroll(int count, bool up, bool scrollback = true)
         {
             // The count is limited to the region height, so a huge count just clears the region
             // once.
@@ -212,8 +212,8 @@ namespace Skunkworks.System
                 if (up)
                 {
                     // Only full-screen scrolls on the primary buffer feed scrollback, which holds
-                    // at most 1000 lines with the oldest dropped first.
-                    if (!Alternate && top == 0 && bottom == Rows - 1) { history.Enqueue(RenderRow(0)); if (history.Count > 1000) history.Dequeue(); }
+                    // at most 1000 lines with the oldest dropped first; deleted lines never do.
+                    if (scrollback && !Alternate && top == 0 && bottom == Rows - 1) { history.Enqueue(RenderRow(0)); if (history.Count > 1000) history.Dequeue(); }
                     for (int row = top; row < bottom; row++) CopyRow(row + 1, row);
                     ClearRow(bottom);
                 }
@@ -273,13 +273,13 @@ namespace Skunkworks.System
                     var newBottom = Clamp(Param(p, 1, Rows) - 1, 0, Rows - 1);
                     // The region must be at least two rows, otherwise it is ignored. A DEC-private
                     // form is also ignored.
-                    if (!dec && newTop < newBottom) { top = newTop; bottom = newBottom; x = 0; y = groupTop; }
+                    if (!dec && newTop < newBottom) { top = newTop; bottom = newBottom; x = 0; y = origin ? top : 0; }
                     break;
                 case 'S': Scroll(n, true); break;
                 case 'T': Scroll(n, false); break;
                 // Insert and delete line reuse Scroll by temporarily moving the region top to the
                 // cursor row. They apply only when the cursor is inside the region.
-                case 'L': case 'M': if (y >= top && y <= bottom) { int previous = top; top = y; Scroll(n, command == 'M'); top = previous; } break;
+                case 'L': case 'M': if (y >= top && y <= bottom) { int previous = top; top = y; Scroll(n, command == 'M', false); top = previous; } break;
                 case '@': Shift(n, true); break;
                 case 'P': Shift(n, false); break;
                 case 'X': for (int col = x; col < Math.Min(Columns, x + n); col++) ClearGlyph(col); break;
