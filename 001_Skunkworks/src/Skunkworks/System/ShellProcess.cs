@@ -129,7 +129,8 @@ internal sealed class ShellProcess : IDisposable {
 	public void Send(string text) {
 		if (string.IsNullOrEmpty(text)) return;
 		lock (inputGate) {
-			if (stopping) throw new InvalidOperationException("Shell is stopping");
+			// After an I/O error the writer has ended and disposed the wake event.
+			if (stopping || error.Length != 0) throw new InvalidOperationException("Shell is stopping");
 			if (text.Length > 65536 - queued) throw new InvalidOperationException("Terminal input queue is full");
 			inputQueue.Enqueue(text);
 			queued += text.Length;
