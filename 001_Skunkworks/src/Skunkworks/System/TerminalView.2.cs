@@ -135,8 +135,8 @@ namespace Skunkworks.System
 
         public static string Hide()
         {
-            Blur();
             shown = false;
+            Blur();
             if (canvas != null) canvas.enabled = false;
             return "terminal hidden";
         }
