@@ -613,4 +613,9 @@ namespace Skunkworks.System
             ApplyOwnership();
         }
     }
+
+    public sealed class TerminalViewPump : MonoBehaviour
+    {
+        void Update() => TerminalView.RefreshNow();
+    }
 }
