@@ -73,8 +73,8 @@ public sealed class Message {
 }
 
 public static class Wire {
-    private const int MaxFrame = 1024 * 1024;
-    private const int MaxValues = 4096;
+    private const int MaxFrame = WireSchema.MaxFrame;
+    private const int MaxValues = WireSchema.MaxValues;
 
     public static void Write(Stream stream, Message message) {
         byte[] packed = Pack(message);

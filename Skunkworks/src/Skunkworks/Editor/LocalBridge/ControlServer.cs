@@ -27,7 +27,7 @@ namespace Skunkworks.Editor.LocalBridge
         internal const int MaxRequestWaitMs = 300000;
         const int ProbeIntervalMs = 50;
         const int MaxClients = 8;
-        const string ProtocolName = "skunkworks.wire/1";
+        const string ProtocolName = WireSchema.Protocol;
         readonly string pipeName;
         readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
         readonly object gate = new object();
