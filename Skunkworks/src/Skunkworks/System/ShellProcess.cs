@@ -1,5 +1,6 @@
 using Microsoft.Win32.SafeHandles;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -238,19 +239,19 @@ internal sealed class ShellProcess : IDisposable {
 internal sealed class ShellStartup : IDisposable {
 	private readonly string statusFile;
 	public string State { get; private set; }
-	public global::System.Collections.IDictionary Environment { get; }
+	public IDictionary Environment { get; }
 	public string Diagnostic { get; private set; } = "";
 
-	public ShellStartup(global::System.Collections.IDictionary source, string directory, string startupVariable = "", string statusVariable = "") {
+	public ShellStartup(IDictionary source, string directory, string startupVariable = "", string statusVariable = "") {
 		Dictionary<string, string> environment = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-		foreach (global::System.Collections.DictionaryEntry entry in source) environment[entry.Key.ToString()] = entry.Value?.ToString() ?? "";
+		foreach (DictionaryEntry entry in source) environment[entry.Key.ToString()] = entry.Value?.ToString() ?? "";
 		// An inherited status path is always dropped so a stale value never reaches the child.
 		if (statusVariable.Length != 0) environment.Remove(statusVariable);
 		State = "None";
 		if (startupVariable.Length != 0 && statusVariable.Length != 0 && environment.TryGetValue(startupVariable, out string startup) && !string.IsNullOrEmpty(startup)) {
-			string stateDirectory = global::System.IO.Path.Combine(directory, "Terminal");
-			global::System.IO.Directory.CreateDirectory(stateDirectory);
-			statusFile = global::System.IO.Path.Combine(stateDirectory, "boot-" + Guid.NewGuid().ToString("N") + ".status");
+			string stateDirectory = Path.Combine(directory, "Terminal");
+			Directory.CreateDirectory(stateDirectory);
+			statusFile = Path.Combine(stateDirectory, "boot-" + Guid.NewGuid().ToString("N") + ".status");
 			environment[statusVariable] = statusFile;
 			State = "Pending";
 		}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 
 namespace Skunkworks.System
 {
@@ -125,7 +126,7 @@ f12 = f12";
             // WM_CHAR control records isolated in their dedicated key path.
             var altGr = IsAltGr(sample.Modifiers);
             if (!altGr && (sample.Modifiers & InputModifiers.Control) != 0) return "";
-            var output = new global::System.Text.StringBuilder();
+            var output = new StringBuilder();
             var text = sample.Text;
             for (var i = 0; i < text.Length; i++)
             {

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 using Skunkworks.Protocol;
 
@@ -32,8 +35,8 @@ namespace Skunkworks.Editor.LocalBridge
         readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
         readonly object gate = new object();
         readonly CancellationTokenSource shutdown = new CancellationTokenSource();
-        readonly global::System.Collections.Generic.HashSet<NamedPipeServerStream> clients =
-            new global::System.Collections.Generic.HashSet<NamedPipeServerStream>();
+        readonly HashSet<NamedPipeServerStream> clients =
+            new HashSet<NamedPipeServerStream>();
         NamedPipeServerStream waiting;
         Thread listener;
         int stopping;
@@ -259,7 +262,7 @@ namespace Skunkworks.Editor.LocalBridge
                 // End-of-stream and IO errors are the normal way a client disconnects, so they are
                 // not logged.
                 if (Volatile.Read(ref stopping) == 0
-                    && !(e is global::System.IO.EndOfStreamException) && !(e is global::System.IO.IOException))
+                    && !(e is EndOfStreamException) && !(e is IOException))
                     SystemPaths.Log("ipc", e.Message);
             }
             finally
@@ -305,8 +308,8 @@ namespace Skunkworks.Editor.LocalBridge
             internal readonly Message Request;
             internal readonly string Owner;
             internal int State;
-            internal readonly global::System.Threading.Tasks.TaskCompletionSource<Message>
-                Done = new global::System.Threading.Tasks.TaskCompletionSource<Message>();
+            internal readonly TaskCompletionSource<Message>
+                Done = new TaskCompletionSource<Message>();
             internal Work(Message request, string owner) { Request = request; Owner = owner; }
         }
     }

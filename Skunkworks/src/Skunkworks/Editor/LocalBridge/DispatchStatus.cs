@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using Skunkworks.Protocol;
@@ -18,7 +20,7 @@ namespace Skunkworks.Editor.LocalBridge
         const int RecentCapacity = 16;
         readonly ControlServer server;
         readonly object gate = new object();
-        readonly global::System.Collections.Generic.Queue<Entry> recent = new global::System.Collections.Generic.Queue<Entry>();
+        readonly Queue<Entry> recent = new Queue<Entry>();
         /// <summary>
         /// Abandoned requests were cancelled before running and orphaned ones were already running;
         /// expired counts either kind that hit the wait limit rather than a disconnect.
@@ -58,7 +60,7 @@ namespace Skunkworks.Editor.LocalBridge
         /// </summary>
         public string Recent()
         {
-            var c = global::System.Globalization.CultureInfo.InvariantCulture;
+            var c = CultureInfo.InvariantCulture;
             var text = new StringBuilder("[");
             lock (gate)
             {
@@ -78,7 +80,7 @@ namespace Skunkworks.Editor.LocalBridge
 
         public string State()
         {
-            var c = global::System.Globalization.CultureInfo.InvariantCulture;
+            var c = CultureInfo.InvariantCulture;
             string name; double duration, pump;
             lock (gate) { name = longest; duration = longestMs; pump = maxPumpMs; }
             // Counters are read one at a time, so the snapshot is not atomic across fields.
