@@ -163,9 +163,8 @@ public sealed class InputEvents : MonoBehaviour {
             // live state. They are None when no keyboard exists.
             InputModifiers modifiers = ReadModifiers(Keyboard.current, default, false);
             Vector2 position = mouse.position.ReadValue();
-            if (mouse.position.ReadValueFromEvent(evt, out Vector2 positionV)) position = positionV;
-            Vector2 delta = Vector2.zero;
-            mouse.delta.ReadValueFromEvent(evt, out delta);
+            if (mouse.position.ReadValueFromEvent(evt, out Vector2 eventPosition)) position = eventPosition;
+            mouse.delta.ReadValueFromEvent(evt, out Vector2 delta);
             // A move is posted only when the delta is nonzero or the event's position differs from
             // the current one. An event that carries only button or scroll changes yields no
             // PointerMove.

@@ -339,10 +339,9 @@ public sealed class CheckpointImage
     internal static CheckpointImage Read(string root)
     {
         string pointer = File.ReadAllText(Path.Combine(root, "current"));
-        Guid id;
         // The pointer must be a 32-digit hex Guid, which also keeps it from naming a path outside
         // the revisions folder.
-        if (!Guid.TryParseExact(pointer, "N", out id)) throw new InvalidDataException("Invalid checkpoint pointer.");
+        if (!Guid.TryParseExact(pointer, "N", out _)) throw new InvalidDataException("Invalid checkpoint pointer.");
         string directory = Path.Combine(root, "revisions", pointer);
         string manifestPath = Path.Combine(directory, "checkpoint.xml");
         // The manifest is limited to 131072 bytes and parsed with DTDs prohibited and no resolver,

@@ -55,8 +55,7 @@ namespace Skunkworks.System
         public string[] DrainReplies() { var answer = replies.ToArray(); replies.Clear(); return answer; }
         public void Feed(string text)
         {
-            var value = text;
-            for (int i = 0; i < value.Length; i++) { var ch = value[i]; Feed(ch); }
+            for (int i = 0; i < text.Length; i++) Feed(text[i]);
         }
         public void Feed(char[] text, int count) { for (int i = 0; i < count; i++) Feed(text[i]); }
         public void Recover(string message)

@@ -113,9 +113,9 @@ internal sealed class ShellProcess : IDisposable {
 		// A zero timeout returns immediately; 258 means the process is still running.
 		if (wait == 258) return false;
 		Check(wait == 0);
-		uint unsigned;
-		Check(ConPtyNative.GetExitCodeProcess(process, out unsigned));
-		code = (int)unsigned;
+		uint exitCode;
+		Check(ConPtyNative.GetExitCodeProcess(process, out exitCode));
+		code = (int)exitCode;
 		return true;
 	}
 

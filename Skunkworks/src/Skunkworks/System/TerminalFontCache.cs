@@ -104,7 +104,7 @@ internal sealed class TerminalFontCache : IDisposable {
 		page = 0;
 		// Missing glyphs fall back to the primary face's replacement char, then a question mark;
 		// the result can be null.
-		if (!Font.characterLookupTable.TryGetValue(0xfffd, out Character fallback)) Font.characterLookupTable.TryGetValue((uint)'?', out fallback);
+		if (!Font.characterLookupTable.TryGetValue(0xfffd, out Character fallback)) Font.characterLookupTable.TryGetValue('?', out fallback);
 		if (fallback != null) page = fallback.glyph.atlasIndex;
 		return fallback;
 	}

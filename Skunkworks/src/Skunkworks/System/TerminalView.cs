@@ -77,8 +77,7 @@ namespace Skunkworks.System
             // effect at frame end.
             if (stale != null) { stale.SetActive(false); UnityEngine.Object.Destroy(stale); }
             var events = InputEvents.Current;
-            var path = events != null && events.Capturing ? events.Program : null;
-            input = path;
+            input = events != null && events.Capturing ? events.Program : null;
             keyFile = Path.Combine(SystemPaths.UserRoot, "Terminal", "keys.config");
             try { keys = new TerminalKeys(keyFile); }
             catch (Exception exception) { keys = new TerminalKeys(null); notice = "Keymap invalid; defaults active: " + exception.Message; }
@@ -101,9 +100,9 @@ namespace Skunkworks.System
                 // Atlas colours are stored as bytes for the sRGB pipeline.
                 canvas.vertexColorAlwaysGammaSpace = true;
                 raycaster = gameObject.GetComponent<GraphicRaycaster>();
-                var pump = gameObject.AddComponent<TerminalViewPump>();
+                gameObject.AddComponent<TerminalViewPump>();
                 transport = session;
-                if (path != null) subscription = path.Observe(SubscriptionName, OnInput);
+                if (input != null) subscription = input.Observe(SubscriptionName, OnInput);
                 Application.quitting += OnQuit;
                 shown = keyboardOwned = true;
                 blinkEpoch = Time.unscaledTimeAsDouble;
