@@ -39,9 +39,8 @@ public static class SystemPaths
     {
         // The installation root is two levels above the Unity data folder.
         Root = Path.GetFullPath(Path.Combine(UnityEngine.Application.dataPath, "..", ".."));
-        string name = "skunkworks.unity.", value = null, container;
-        UnityPipe = name + Process.GetCurrentProcess().Id.ToString();
-        container = Environment.GetEnvironmentVariable("SKUNK_USER");
+        UnityPipe = "skunkworks.unity." + Process.GetCurrentProcess().Id.ToString();
+        string container = Environment.GetEnvironmentVariable("SKUNK_USER");
         // A relative SKUNK_USER would resolve against the current directory, so only an absolute
         // path is accepted.
         if (!string.IsNullOrEmpty(container) && !Path.IsPathRooted(container)) throw new ArgumentException("SKUNK_USER must be an absolute writable directory.");
@@ -53,12 +52,12 @@ public static class SystemPaths
         CacheRoot = Path.Combine(UserRoot, "Cache");
         Logs = Path.Combine(UserRoot, "Logs");
         foreach (string directory in new[] { UserRoot, CacheRoot, Logs, Worlds, Path.Combine(UserRoot, "Commands"), Path.Combine(UserRoot, "Terminal") }) Directory.CreateDirectory(directory);
-        value = Environment.GetEnvironmentVariable("SKUNK_TERMINAL_CONFIG");
-        if (string.IsNullOrEmpty(value)) value = Path.Combine(UnityEngine.Application.streamingAssetsPath, "terminal.config");
+        string configuration = Environment.GetEnvironmentVariable("SKUNK_TERMINAL_CONFIG");
+        if (string.IsNullOrEmpty(configuration)) configuration = Path.Combine(UnityEngine.Application.streamingAssetsPath, "terminal.config");
         // A missing or unreadable terminal configuration leaves an empty executable instead of
         // failing startup, and the reason is logged.
-        if (!File.Exists(value)) { Shell = new ShellLaunch { Executable = "" }; Log("terminal", "no terminal configuration: " + value); }
-        else try { Shell = ShellLaunch.Load(value, Root, UserRoot); } catch (Exception error) { Shell = new ShellLaunch { Executable = "" }; Log("terminal", "configuration failed: " + error.Message); }
+        if (!File.Exists(configuration)) { Shell = new ShellLaunch { Executable = "" }; Log("terminal", "no terminal configuration: " + configuration); }
+        else try { Shell = ShellLaunch.Load(configuration, Root, UserRoot); } catch (Exception error) { Shell = new ShellLaunch { Executable = "" }; Log("terminal", "configuration failed: " + error.Message); }
         try { if (Shell.StartupFile.Length != 0) ShellStartup.EnsureScript(Shell.StartupTemplate, Shell.StartupFile); }
         catch (Exception error) { Log("skunkworks", "startup provisioning failed: " + error.Message); }
         Log("skunkworks", "root=" + Root + " pipe=" + UnityPipe);
@@ -83,11 +82,11 @@ public static class SystemPaths
         // wins.
         if (!environment.ContainsKey("SKUNK_DATA")) environment["SKUNK_DATA"] = Path.Combine(UserRoot, "Data");
         string toolchain = Path.Combine(Toolchain, "msys64", "usr", "bin") + ";" + Path.Combine(Toolchain, "python") + ";" + Path.Combine(Toolchain, "git", "cmd") + ";"
-            + Path.Combine(Toolchain, "dotnet") + ";" + Path.Combine(Toolchain, "cmake", "bin"), host;
-        string ambient = environment.TryGetValue("PATH", out host) ? host : "", role;
+            + Path.Combine(Toolchain, "dotnet") + ";" + Path.Combine(Toolchain, "cmake", "bin");
+        string ambient = environment.TryGetValue("PATH", out string inherited) ? inherited : "";
         // When SKUNK_HOST_PATH is "0", the inherited PATH is replaced by System32 alone, so child
         // tools see only the toolchain and system binaries.
-        if (environment.TryGetValue("SKUNK_HOST_PATH", out role) && role == "0") ambient = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32");
+        if (environment.TryGetValue("SKUNK_HOST_PATH", out string hostPath) && hostPath == "0") ambient = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32");
         HashSet<string> segments = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         List<string> ordered = new List<string>();
         // Toolchain folders come first and duplicates are dropped case-insensitively, so the first
