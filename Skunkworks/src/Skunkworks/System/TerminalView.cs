@@ -513,12 +513,12 @@ namespace Skunkworks.System
             // A new startup failure pulls focus back once per revision, so the failure is seen
             // even if the player had blurred the terminal.
             if (transport.StartupFailureRevision != startupFailureRevision) { startupFailureRevision = transport.StartupFailureRevision; Focus(); }
-            var gameplayControlsOpen = AcceptsKeyboard();
+            var keyboardAccepted = AcceptsKeyboard();
             // Ownership is re-applied only when keyboard acceptance flips, so gameplay maps are
             // not toggled every frame.
-            if (gameplayControlsOpen != gameplaySuspended) ApplyOwnership();
+            if (keyboardAccepted != gameplaySuspended) ApplyOwnership();
             if (TerminalHost.State == ShellState.Exited || TerminalHost.State == ShellState.Failed) { if (!shown) Show(); }
-            if (!gameplayControlsOpen) ClearRepeat();
+            if (!keyboardAccepted) ClearRepeat();
             if (repeatKey != null)
             {
                 // Repeat stops as soon as the key is no longer held, even if the matching KeyUp
@@ -564,7 +564,7 @@ namespace Skunkworks.System
             var banner = "";
             var footer = TerminalHost.Diagnostic.Length > 0 ? TerminalHost.Diagnostic : snapshot.Error.Length > 0 ? snapshot.Error : notice.Length > 0 ? notice : composition.Length > 0 ? "IME: " + composition : "cancel = ctrl+c | paste = ctrl+shift+v | ctrl+q = quit";
             if (TerminalHost.State == ShellState.Exited || TerminalHost.State == ShellState.Failed || TerminalHost.State == ShellState.NotStarted) footer += " | click terminal to restart shell";
-            var blink = snapshot.CursorVisible && TerminalHost.State == ShellState.Running && gameplayControlsOpen && (Time.unscaledTimeAsDouble - blinkEpoch) % 1.0 < 0.55;
+            var blink = snapshot.CursorVisible && TerminalHost.State == ShellState.Running && keyboardAccepted && (Time.unscaledTimeAsDouble - blinkEpoch) % 1.0 < 0.55;
             // Rebuild only when the snapshot object or footer changed; a blink change or live drag
             // only updates strip flags, which avoids re-adding glyphs and recreating strips every
             // frame.
@@ -589,8 +589,8 @@ namespace Skunkworks.System
             rowOffset = snapshot.Alternate || snapshot.ApplicationCursor ? 0 : Math.Max(0, rows - occupied - 1);
             // Strips cover eight grid rows each, one set per atlas page; for example 30 rows and 2
             // pages gives (30 + 7) / 8 = 4 strips per page, 8 in all.
-            var visibleRows = Math.Max(1, (snapshot.Rows + 7) / 8);
-            var target = visibleRows * font.Pages.Count;
+            var stripsPerPage = Math.Max(1, (snapshot.Rows + 7) / 8);
+            var target = stripsPerPage * font.Pages.Count;
             while (strips.Count > target) { var index = strips.Count - 1; UnityEngine.Object.Destroy(strips[index].gameObject); strips.RemoveAt(index); }
             while (strips.Count < target)
             {
@@ -599,11 +599,11 @@ namespace Skunkworks.System
                 SetStripBounds(child.GetComponent<RectTransform>());
                 var graphic = child.GetComponent<TerminalGridGraphic>(); graphic.material = material; strips.Add(graphic);
             }
-            var index2 = 0;
+            var stripIndex = 0;
             for (var page = 0; page < font.Pages.Count; page++)
                 for (var first = 0; first < Math.Max(snapshot.Rows, 1); first += 8)
                 {
-                    var graphic = strips[index2++];
+                    var graphic = strips[stripIndex++];
                     graphic.FontCache = font; graphic.Snapshot = snapshot; graphic.Atlas = page; graphic.FirstRow = first; graphic.LastRow = first + 8;
                     graphic.Left = 12f; graphic.Top = contentTop; graphic.RowOffset = rowOffset; graphic.Banner = banner; graphic.Footer = footer;
                     graphic.CursorShown = blink; graphic.SelectionStart = selectionStart; graphic.SelectionEnd = selectionEnd; graphic.Refresh();
